@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Concurrent;
 using System.Text;
+using System.Threading.Tasks;
 
 using NUnit.Framework;
 
@@ -203,6 +205,83 @@ namespace AlroRix
 		public AlroRixTest()
 		{
 			
+		}
+
+		[Test]
+		public void NumeraCadaReporte()
+		{
+			AlroRix primero = AlroRix.GetNewInstance();
+			AlroRix segundo = AlroRix.GetNewInstance();
+			Assert.That(Convert.ToInt32(segundo.CurrentStan,16), Is.EqualTo(Convert.ToInt32(primero.CurrentStan,16)+1));
+			Assert.That(segundo.CurrentStan, Does.Match("^[0-9A-F]{4}$"));
+			Assert.That(segundo.Serialize(), Does.Contain(";#"+segundo.CurrentStan+";"));
+			ConcurrentBag<string> stans = new ConcurrentBag<string>();
+			Parallel.For(0, 10000, i => stans.Add(AlroRix.GetNewInstance().CurrentStan));
+			Assert.That(stans, Is.Unique);
+		}
+
+		[Test]
+		public void SerializaUnReporteCompleto()
+		{
+			AlroRix reporte = AlroRix.GetNewInstance();
+			reporte.Reporte = "1";
+			reporte.IdMovil = "7";
+			reporte.Latitud = "-34.6037";
+			reporte.Longitud = "-58,3816";
+			reporte.Velocidad = "85";
+			reporte.Rumbo = "1234";
+			reporte.EstadoEntradasDigitales = "200";
+			reporte.EstadoSalidasDigitales = "5";
+			reporte.TensionDeBateria = "12";
+			reporte.Odometro = "123456789";
+			reporte.EstadoPowerGPS = "0";
+			reporte.GPSFixMode = "3";
+			reporte.PDOP = "12";
+			reporte.SatelitesDisponibles = "8";
+			reporte.SegundosUltimaPosicionOk = "15";
+			reporte.EstadoPowerModemCelular = "0";
+			reporte.EstadoRegistroGSM = "5";
+			reporte.NivelDeSeñal = "7";
+			string trama = reporte.Serialize();
+			Assert.That(trama.Substring(0,6), Is.EqualTo(">RCQ01"));
+			Assert.That(trama.Substring(18), Does.StartWith("-346037-583816085123C8050121234567803120800150507;#"+reporte.CurrentStan+";ID=0007;*"));
+			reporte.IdMovil = "12345";
+			Assert.That(reporte.Serialize(), Does.Contain(";ID=1234;*"));
+		}
+
+		[TestCase("abc")]
+		[TestCase("-1")]
+		public void LosCamposConRangoVuelvenASuValorPorDefecto(string valor)
+		{
+			AlroRix reporte = AlroRix.GetNewInstance();
+			reporte.EstadoEntradasDigitales = valor;
+			reporte.EstadoSalidasDigitales = valor;
+			reporte.EstadoPowerGPS = valor;
+			reporte.GPSFixMode = valor;
+			reporte.PDOP = valor;
+			reporte.SatelitesDisponibles = valor;
+			reporte.SegundosUltimaPosicionOk = valor;
+			reporte.EstadoPowerModemCelular = valor;
+			reporte.EstadoRegistroGSM = valor;
+			reporte.NivelDeSeñal = valor;
+			Assert.That(reporte.Serialize().Substring(18), Does.StartWith("000000FF009090000000012000300001100;#"));
+		}
+
+		[Test]
+		public void SerializaLosValoresPorDefecto()
+		{
+			string antes = DateTime.Now.ToString("ddMMyyHHmmss");
+			AlroRix reporte = AlroRix.GetNewInstance();
+			string despues = DateTime.Now.ToString("ddMMyyHHmmss");
+			string trama = reporte.Serialize();
+			Assert.That(trama.Substring(0,6), Is.EqualTo(">RCQ00"));
+			Assert.That(trama.Substring(6,12), Is.EqualTo(antes).Or.EqualTo(despues));
+			Assert.That(trama.Substring(18), Does.StartWith("000000FF009090000000012000300001199;#"+reporte.CurrentStan+";ID=;*"));
+			int fin = trama.IndexOf('*')+1;
+			byte crc = 0;
+			foreach (byte b in Encoding.ASCII.GetBytes(trama.Substring(0,fin)))
+				crc ^= b;
+			Assert.That(trama.Substring(fin), Is.EqualTo(crc.ToString().PadLeft(2,'0')+"<"));
 		}
 	}
 
