@@ -38,7 +38,7 @@ namespace AlroRix
 		{
 			AlroRix result;
 			lock(Lock){
-				result = new AlroRix(Stan++);
+				result = new AlroRix(Stan++ & 0xFFFF);
 			}
 			return result;
 		}
@@ -212,12 +212,13 @@ namespace AlroRix
 		{
 			AlroRix primero = AlroRix.GetNewInstance();
 			AlroRix segundo = AlroRix.GetNewInstance();
-			Assert.That(Convert.ToInt32(segundo.CurrentStan,16), Is.EqualTo(Convert.ToInt32(primero.CurrentStan,16)+1));
+			Assert.That(Convert.ToInt32(segundo.CurrentStan,16), Is.EqualTo((Convert.ToInt32(primero.CurrentStan,16)+1)%0x10000));
 			Assert.That(segundo.CurrentStan, Does.Match("^[0-9A-F]{4}$"));
 			Assert.That(segundo.Serialize(), Does.Contain(";#"+segundo.CurrentStan+";"));
 			ConcurrentBag<string> stans = new ConcurrentBag<string>();
-			Parallel.For(0, 10000, i => stans.Add(AlroRix.GetNewInstance().CurrentStan));
+			Parallel.For(0, 0x10000, i => stans.Add(AlroRix.GetNewInstance().CurrentStan));
 			Assert.That(stans, Is.Unique);
+			Assert.That(stans, Has.All.Match("^[0-9A-F]{4}$"));
 		}
 
 		[Test]
