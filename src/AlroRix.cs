@@ -55,10 +55,10 @@ namespace AlroRix
 			return result+Crc(result)+"<";
 		}
 
-		private string Crc(string result)
+		private string Crc(string trama)
 		{
 			byte crc = 0;
-			foreach (var b in Encoding.Default.GetBytes(result))
+			foreach (var b in Encoding.Default.GetBytes(trama))
 				crc ^= b;
 			return crc.ToString().PadLeft(2,'0');
 		}
